@@ -1,0 +1,7 @@
+namespace Integration._1C
+{
+    public interface IOdataRequestBuilder
+    {
+        string BuildQueryString(Core.IQuery query);
+    }
+}

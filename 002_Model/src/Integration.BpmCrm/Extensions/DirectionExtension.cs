@@ -1,0 +1,9 @@
+namespace Integration.BpmCrm.Settings
+{
+    public enum Direction
+    {
+        BpmToOneC,
+        OneCToBpm
+    }
+
+}

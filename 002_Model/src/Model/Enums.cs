@@ -1,0 +1,15 @@
+namespace Integration.BpmOnline {
+	public enum ValidationCheck {
+		Ok,
+		ListOfObjectsIsEmpty,
+		SettingIsNull,
+		OneCConnectionIsNull,
+		MappingIsEmpty,
+		ColumnInMappingIsEmpty,
+		ValueInMappingIsEmpty,
+		IdentityColumnsInTablePartIsEmpty,
+		ZeroActivatedObjects,
+		TooManyMappings,
+		IdentityColumnsInRegisterIsEmpty
+	}
+}

@@ -1,0 +1,14 @@
+namespace Integration.BpmOnline.Settings {
+	using System;
+
+	public class OneCConnection {
+		#region Properties: Public
+
+		public Guid Id { get; set; }
+		public string Uri { get; set; }
+		public string Login { get; set; }
+		public string Password { get; set; }
+
+		#endregion
+	}
+}

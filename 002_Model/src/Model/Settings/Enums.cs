@@ -1,0 +1,6 @@
+namespace Integration.BpmOnline.Settings {
+	public enum Direction {
+		BpmToOneC,
+		OneCToBpm
+	}
+}

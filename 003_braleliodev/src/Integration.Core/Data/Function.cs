@@ -1,0 +1,8 @@
+namespace Integration.Core
+{
+    public class Function
+    {
+        public string Name { get; set; }
+        public string DisplayName { get; set; }
+    }
+}

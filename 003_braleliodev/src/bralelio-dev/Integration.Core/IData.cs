@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Integration.Core
+{
+    public interface IData
+    {
+        ISchema Schema { get; }
+
+        IList<IEntity> Entities { get; }
+    }
+}

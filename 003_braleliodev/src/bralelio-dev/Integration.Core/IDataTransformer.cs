@@ -1,0 +1,7 @@
+namespace Integration.Core
+{
+    public interface IDataTransformer
+    {
+        ITransformResult Transform(IData sourceData, IIntegrationConfig mapping);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Integration.Core
+{
+    public interface IQueryFilterItem
+    {
+        bool IsGroup { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Integration.Core
+{
+    public interface ISource : ISystem
+    {
+        IData Extract(IQuery query);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Integration.Core
+{
+    public interface IStatement
+    {
+        IColumn Column { get; }
+
+        object Value { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Integration.Core
+{
+    public interface IUpdateMetricsHandler
+    {
+        void Handle(IntegrationMetrics metrics);
+    }
+}

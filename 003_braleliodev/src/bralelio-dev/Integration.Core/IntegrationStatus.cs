@@ -1,0 +1,9 @@
+namespace Integration.Core
+{
+    public enum IntegrationStatus
+    {
+        Running,
+
+        NotRunning
+    }
+}

@@ -1,0 +1,9 @@
+namespace Integration.Core
+{
+    public enum MappingType
+    {
+        ColumnToColumn = 0,
+        
+        ConstValue = 1
+    }
+}
