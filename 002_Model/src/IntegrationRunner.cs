@@ -1,10 +1,8 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using BPMSoft.Common;
-using BPMSoft.Common.Session;
 using BPMSoft.Core.DB;
 using BPMSoft.Core.Entities;
-using BPMSoft.Core.Security;
 using Integration._1C;
 using Integration._1C.Metadata;
 using Integration.BpmCrm.Metadata;
@@ -113,7 +111,7 @@ namespace Integration.BpmCrm
 		
 		private void UpdateStatus(Guid settingId, Guid statusId)
 		{
-			var update = (Update)new Update(_userConnection, "Valmevio1cSyncSetting")
+			var update = (Update)new Update(_userConnection, "Smr1cSyncSetting")
 				.Set("SyncStatusId", Column.Parameter(statusId))
 				.Where("Id").IsEqual(Column.Parameter(settingId));
 			update.Execute();
@@ -293,7 +291,7 @@ namespace Integration.BpmCrm
 			}
 			tableConfig.Mappings.Add(new Core.Mapping
 			{
-				Type = MappingType.Column,
+				Type = MappingType.ColumnToColumn,
 				SourceColumn = sourceColumn,
 				TargetColumn = targetColumn,
 				UseInDeduplication = tableConfig.Mappings.Any(t => t.UseInDeduplication)
@@ -423,13 +421,13 @@ namespace Integration.BpmCrm
 			const int approximateCtorSizeConst = 2;
 			var results = new List<IColumn>(approximateCtorSizeConst);
 			//Добавляем поле ссылка
-			if (oneCSchema.Type == ObjectClass.AccountType)
+			if (oneCSchema.Type == ObjectClass.ChartOfAccounts)
 			{
 				identityColumns.Add("Ref_Key");
 			}
 			//Для всех типов кроме регистров сведений (и счетов учета) поле ссылка используется как первичный ключ
-			if (oneCSchema.Type != ObjectClass.AccountType && oneCSchema.Type != ObjectClass.Reference && oneCSchema.Type != ObjectClass.Document
-			    && oneCSchema.Type != ObjectClass.BusinessProcess)
+			if (oneCSchema.Type != ObjectClass.ChartOfAccounts && oneCSchema.Type != ObjectClass.Catalog && oneCSchema.Type != ObjectClass.Document
+			    && oneCSchema.Type != ObjectClass.ExchangePlan)
 			{
 				return identityColumns.Distinct().OrderBy(e => e).Select(oneCSchema.GetColumn).ToList();
 			}
@@ -469,7 +467,7 @@ namespace Integration.BpmCrm
 					Value = syncStatement.Value
 				};
 				statement.Column.ColumnType = syncStatement.ColumnMultiType;
-				if (syncStatement.ColumnMultiType == BaseType.Reference)
+				if (syncStatement.ColumnMultiType == BaseType.Guid)
 					statement.Column.ReferenceSchema = metadata.GetSchemaByName(syncStatement.ColumnTypeReference);
 				statements.Add(statement);
 			}
@@ -488,7 +486,7 @@ namespace Integration.BpmCrm
 					Value = syncCondition.Value,
 				};
 				condition.Column.ColumnType = syncCondition.ColumnMultiType;
-				if (syncCondition.ColumnMultiType == BaseType.Reference)
+				if (syncCondition.ColumnMultiType == BaseType.Guid)
 					condition.Column.ReferenceSchema = metadata.GetSchemaByName(syncCondition.ColumnTypeReference);
 				conditions.Add(condition);
 			}
@@ -526,13 +524,13 @@ namespace Integration.BpmCrm
 					constValue = syncMapping.ConstValue;
 				}
 				var targetColumn = targetSchema.GetColumn(targetColumnName);
-				if (targetColumn.Type == BaseType.MultiOption)
+				if (targetColumn.Type == BaseType.Multitype)
 				{
 					targetColumn.ColumnType = syncMapping.ColumnType;
 				}
 				var mapping = new Core.Mapping
 				{
-					Type = syncMapping.Type == Constants.FieldMappingType.Column ? MappingType.Column : MappingType.Constant,
+					Type = syncMapping.Type == Constants.FieldMappingType.Column ? MappingType.ColumnToColumn : MappingType.ConstValue,
 					SourceColumn = sourceColumn,
 					TargetColumn = targetColumn,
 					ConstValue = constValue,
@@ -543,12 +541,12 @@ namespace Integration.BpmCrm
 				mappings.Add(mapping);
 				//Если поле представляет собой множественный тип, то добавляем еще маппинг типа поля
 				//Имя поля представляет из себя FiledName_Type
-				if (targetColumn.Type == BaseType.MultiOption)
+				if (targetColumn.Type == BaseType.Multitype)
 				{
 					var typeColumn = targetSchema.GetColumn(targetColumn.Name + "_Type");
 					var typeMapping = new Core.Mapping
 					{
-						Type = MappingType.Constant,
+						Type = MappingType.ConstValue,
 						SourceColumn = null,
 						TargetColumn = typeColumn,
 						ConstValue = GetColumnTypeValue(syncMapping),
@@ -564,7 +562,7 @@ namespace Integration.BpmCrm
 		{
 			switch (mapping.ColumnType)
 			{
-				case BaseType.Reference:
+				case BaseType.Guid:
 					return "StandardODATA." + mapping.ColumnReference;
 				case BaseType.String:
 					return "Edm.String";
@@ -572,7 +570,7 @@ namespace Integration.BpmCrm
 					return "Edm.Boolean";
 				case BaseType.Integer:
 					return "Edm.Int32";
-				case BaseType.Float:
+				case BaseType.Double:
 					return "Edm.Double";
 				case BaseType.DateTime:
 					return "Edm.DateTime";

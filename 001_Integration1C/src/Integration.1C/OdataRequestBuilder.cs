@@ -67,7 +67,7 @@ namespace Integration._1C
                     if (queryFilter.ComparisonType == ComparisonType.IsNull || queryFilter.ComparisonType == ComparisonType.IsNotNull)
                         return "''";
                     return string.Format("'{0}'", queryFilter.Value);
-                case BaseType.Reference:
+                case BaseType.Guid:
                     if (queryFilter.ComparisonType == ComparisonType.IsNull || queryFilter.ComparisonType == ComparisonType.IsNotNull)
                         return string.Format("guid'{0}'", Guid.Empty);
                     return string.Format("guid'{0}'", (Guid) queryFilter.Value);
@@ -108,12 +108,12 @@ namespace Integration._1C
                 var filter = (QueryFilter)filterItem;
                 var columnName = string.IsNullOrEmpty(prefixColumn) ? filter.Column.Name : prefixColumn + "/" + filter.Column.Name;
                 var valueString = ValueToString(filter);
-                if (filter.ComparisonType == ComparisonType.Contains)
+                if (filter.ComparisonType == ComparisonType.Contain)
                 {
                     return "substringof(" + valueString + ", " + columnName + ")";
                 }
 
-                if (filter.ComparisonType == ComparisonType.NotContains)
+                if (filter.ComparisonType == ComparisonType.NotContain)
                 {
                     return "not (substringof(" + valueString + ", " + columnName + "))";
                 }

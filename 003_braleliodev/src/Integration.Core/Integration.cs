@@ -169,7 +169,7 @@ namespace Integration.Core
             _logger.LogInformation($"Deleting [{transformResult.Schema.Name}] started");
 
             var mergedUpdatingsMap =
-                GetEntitiesMap(transformResult.ForUpdate, config.TargetKeyColumns);
+                GetEntitiesMap(transformResult.ForUpdate.Concat(transformResult.ForInsert).ToList(), config.TargetKeyColumns);
 
             foreach (IEntity targetEntity in targetData.Entities)
             {

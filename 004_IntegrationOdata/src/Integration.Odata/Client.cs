@@ -8,7 +8,7 @@ namespace Integration.Odata
     {
         private readonly IHttpClient _httpClient;
         private readonly IResponseParser _responseParser;
-        private const string DeletionMarkBody = "\"DeletionMark\": true";
+        private const string DeletionMarkBody = "{\"DeletionMark\": true}";
 
         private static readonly IsoDateTimeConverter DateConverter = new IsoDateTimeConverter();
         private static readonly TimeSpanConverter TimeConverter = new TimeSpanConverter();

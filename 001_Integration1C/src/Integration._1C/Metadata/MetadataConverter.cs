@@ -54,10 +54,10 @@ namespace Integration._1C.Metadata
                     return BaseType.Integer;
 
                 case "Edm.Double":
-                    return BaseType.Decimal;
+                    return BaseType.Double;
 
                 case "Edm.DateTime":
-                    return BaseType.Date;
+                    return BaseType.DateTime;
 
                 default:
                     return BaseType.Undefined;
@@ -194,7 +194,7 @@ namespace Integration._1C.Metadata
                             {
                                 if(schema.ColumnsMap.TryGetValue(namesParts[0], out var column))
                                 {
-                                    (column as Column).Type = BaseType.Composite;
+                                    (column as Column).Type = BaseType.Multitype;
                                 }
 
                             }
@@ -291,7 +291,7 @@ namespace Integration._1C.Metadata
                                         Name = tableSchema.DisplayName,
                                         DisplayName = tableSchema.DisplayName,
                                         IsRequired = false,
-                                        Type = BaseType.Reference
+                                        Type = BaseType.Guid
                                     };
                                 }
                             }

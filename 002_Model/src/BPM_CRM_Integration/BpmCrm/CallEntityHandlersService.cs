@@ -1,5 +1,4 @@
 using BPMSoft.Core;
-using BPMSoft.Core.Configuration;
 using BPMSoft.Core.DB;
 using System;
 using BPMSoft.Core.Entities;

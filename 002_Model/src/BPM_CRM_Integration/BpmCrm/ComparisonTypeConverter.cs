@@ -22,9 +22,9 @@ namespace Integration.BpmCrm {
 					return FilterComparisonType.IsNull;
 				case ComparisonType.IsNotNull:
 					return FilterComparisonType.IsNotNull;
-				case ComparisonType.Like:
+				case ComparisonType.Contain:
 					return FilterComparisonType.Contain;
-				case ComparisonType.NotLike:
+				case ComparisonType.NotContain:
 					return FilterComparisonType.NotContain;
 				default:
 					return FilterComparisonType.Equal;
@@ -50,9 +50,9 @@ namespace Integration.BpmCrm {
 				case FilterComparisonType.IsNotNull:
 					return ComparisonType.IsNotNull;
 				case FilterComparisonType.Contain:
-					return ComparisonType.Like;
+					return ComparisonType.Contain;
 				case FilterComparisonType.NotContain:
-					return ComparisonType.NotLike;
+					return ComparisonType.NotContain;
 				default:
 					return ComparisonType.Equal;
 			}

@@ -9,9 +9,9 @@ namespace Integration.BpmCrm.Metadata
 	{
 		private readonly IDictionary<Type, BaseType> _types = new Dictionary<Type, BaseType>
 		{
-			{ typeof(Guid), BaseType.Reference },
-			{ typeof(int), BaseType.Int32 },
-			{ typeof(decimal), BaseType.Numeric },
+			{ typeof(Guid), BaseType.Guid },
+			{ typeof(int), BaseType.Integer },
+			{ typeof(decimal), BaseType.Double },
 			{ typeof(string), BaseType.String },
 			{ typeof(bool), BaseType.Boolean },
 			{ typeof(DateTime), BaseType.DateTime }

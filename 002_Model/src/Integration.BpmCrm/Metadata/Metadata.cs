@@ -107,7 +107,7 @@ namespace Integration.BpmCrm.Metadata
 		{
 			var column = new Column(schemaColumn);
 
-			if (schemaColumn.ReferenceSchema != null && column.Type == BaseType.Reference)
+			if (schemaColumn.ReferenceSchema != null && column.Type == BaseType.Guid)
 			{
 				column.ReferenceSchema = GetSchemaByName(schemaColumn.ReferenceSchema.Name);
 			}

@@ -107,7 +107,7 @@ namespace Integration.BpmCrm.Settings
 				{
 					var column = mapping.TargetColumn;
 
-					if (column.Type != BaseType.Reference)
+					if (column.Type != BaseType.Guid)
 					{
 						continue;
 					}

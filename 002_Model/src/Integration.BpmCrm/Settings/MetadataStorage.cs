@@ -65,7 +65,7 @@ namespace Integration.BpmCrm.Settings
 
 				var metadataBytes = stream.ToArray();
 
-				var update = (Update)new Update(_userConnection, "Valmevio1cConnection")
+				var update = (Update)new Update(_userConnection, "Smr1cConnection")
 					.Set("Metadata", Column.Parameter(metadataBytes))
 					.Set("IsMetadataLoaded", Column.Parameter(true))
 					.Where("Id").IsEqual(Column.Parameter(connectionId));
@@ -78,7 +78,7 @@ namespace Integration.BpmCrm.Settings
 		{
 			var select = (Select)new Select(_userConnection)
 				.Column("Metadata")
-				.From("Valmevio1cConnection")
+				.From("Smr1cConnection")
 				.Where("Id").IsEqual(Column.Parameter(connectionId));
 
 			using (var dbExecutor = _userConnection.EnsureDBConnection())

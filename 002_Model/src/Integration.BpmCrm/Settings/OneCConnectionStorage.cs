@@ -30,7 +30,7 @@ namespace Integration.BpmCrm.Settings
 				.Column("WebServiceUrl")
 				.Column("Login")
 				.Column("Password")
-				.From("Valmevio1cConnection")
+				.From("Smr1cConnection")
 				.Where("Id").IsEqual(Column.Parameter(connectionId));
 
 			using (var dbExecutor = _userConnection.EnsureDBConnection())

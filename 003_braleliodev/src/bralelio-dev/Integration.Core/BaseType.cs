@@ -10,6 +10,7 @@ namespace Integration.Core
         DateTime = 6,
         Array = 7,
         Undefined = 8,
-        Multitype = 9
+        Multitype = 9,
+        Enum = 10
     }
 }

@@ -48,7 +48,7 @@ namespace Integration.BpmCrm
             };
             NotificationChannel.PostMessage(_userConnection, "1c_connector", message);
 
-            if (metrics.Status == IntegrationStatus.Completed && metrics.Progress == 100)
+            if (metrics.Status == IntegrationStatus.NotRunning && metrics.Progress == 100)
             {
                 _processEngine.RunProcesses(
                     _setting.PostProcesses.Where(p => p.IsActive).ToList()

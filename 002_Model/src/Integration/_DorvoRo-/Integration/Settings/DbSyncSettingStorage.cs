@@ -2,14 +2,13 @@ namespace Integration.BpmCrm.Settings
 {
 	using BPMSoft.Core.DB;
 	using Core;
-	using Core.Settings;
 	using Integration.Core;
 	using Newtonsoft.Json;
 	using System;
 	using System.Collections.Generic;
 	using System.Data;
 	using System.Linq;
-	using Constants = Integration.Core.Constants;
+	using Constants = Integration.BpmCrm.Constants;
 
 	public class DbSyncSettingStorage
 	{
@@ -346,6 +345,7 @@ namespace Integration.BpmCrm.Settings
 						.Column("Priority")
 						.Column("PostDocument")
 						.Column("UseBySection")
+						.Column("IsOnlySourceRecords")
 					.Where("SettingId").IsEqual(Column.Parameter(setting.Id));
 			using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection())
 			{
@@ -364,7 +364,8 @@ namespace Integration.BpmCrm.Settings
 							UseSignal = dataReader.GetBoolean(7),
 							Priority = dataReader.GetInt32(8),
 							PostDocument = dataReader.GetBoolean(9),
-							UseBySection = dataReader.GetBoolean(10)
+							UseBySection = dataReader.GetBoolean(10),
+							IsOnlySourceRecords = dataReader.GetBoolean(11)
 						};
 						var filters = dataReader.GetString(6);
 						syncObject.SerializedFilters = filters;
@@ -524,7 +525,7 @@ namespace Integration.BpmCrm.Settings
 			{
 				switch (condition.ColumnType)
 				{
-					case BaseType.Lookup:
+					case BaseType.Guid:
 						var lookupValue = (Newtonsoft.Json.Linq.JObject) condition.Value;
 						if (lookupValue != null)
 						{
@@ -534,8 +535,8 @@ namespace Integration.BpmCrm.Settings
 					case BaseType.DateTime:
 						condition.Value = DateTime.Parse((string)condition.Value);
 						break;
-					case BaseType.MultiLookup:
-						if (condition.ColumnMultiType == BaseType.Lookup)
+					case BaseType.Multitype:
+						if (condition.ColumnMultiType == BaseType.Guid)
 						{
 							var lookupJObject = (Newtonsoft.Json.Linq.JObject) condition.Value;
 							condition.Value = lookupJObject["value"].ToObject<Guid>();
@@ -548,15 +549,15 @@ namespace Integration.BpmCrm.Settings
 			{
 				switch (statementJson.ColumnType)
 				{
-					case BaseType.Lookup:
+					case BaseType.Guid:
 						var lookupJObject = (Newtonsoft.Json.Linq.JObject)statementJson.Value;
 						statementJson.Value = lookupJObject["value"].ToObject<Guid>();
 						break;
 					case BaseType.DateTime:
 						statementJson.Value = DateTime.Parse((string)statementJson.Value);
 						break;
-					case BaseType.MultiLookup:
-						if (statementJson.ColumnMultiType == BaseType.Lookup)
+					case BaseType.Multitype:
+						if (statementJson.ColumnMultiType == BaseType.Guid)
 						{
 							var multiLookupJObject = (Newtonsoft.Json.Linq.JObject)statementJson.Value;
 							statementJson.Value = multiLookupJObject["value"].ToObject<Guid>();
@@ -651,16 +652,16 @@ namespace Integration.BpmCrm.Settings
 							mapping.ConstValueType = valueType;
 							switch (valueType)
 							{
-								case BaseType.Text:
+								case BaseType.String:
 									mapping.ConstValue = dataReader.GetString(columnNumber);
 									break;
 								case BaseType.Integer:
 									mapping.ConstValue = dataReader.GetInt32(columnNumber);
 									break;
-								case BaseType.Float:
+								case BaseType.Double:
 									mapping.ConstValue = Convert.ToDouble(dataReader.GetDecimal(columnNumber));
 									break;
-								case BaseType.Lookup:
+								case BaseType.Guid:
 									mapping.ConstValue = dataReader.GetGuid(columnNumber);
 									break;
 								case BaseType.Boolean:
