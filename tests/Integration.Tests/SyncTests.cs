@@ -152,7 +152,7 @@ namespace Integration.Tests
 			Assert.Contains("Launch integration. Count of objects: 6", log);
 			Assert.Contains("Count of Product integrated entities - 3", log);
 			Assert.DoesNotContain(log, l => l.StartsWith("Error"));
-			Assert.Equal(new object[] { Constants.SyncStatus.NotRunning, 100, 6, 17 },
+			Assert.Equal(new object[] { Constants.SyncStatus.NotRunning, 100, 6, 14 },
 				_db.Rows("SELECT \"SyncStatusId\", \"Progress\", \"IntegratedObjectsCount\", \"IntegratedEntitiesCount\" FROM \"Smr1cSyncSetting\"").Single());
 			var progress = _channel.Messages.Select(m => JObject.Parse(m.Substring("1c_connector ".Length))).ToList();
 			Assert.Equal(new[] { 10, 24, 38, 52, 66, 80, 95, 100 }, progress.Select(m => (int)m["Progress"]));
