@@ -24,7 +24,7 @@ psql_su "-c 'DROP DATABASE IF EXISTS \"$db\" WITH (FORCE)' -c 'CREATE DATABASE \
 cat "$here/stubs/BPMSoft/host.sql" "$here/002_Model/sql/schema.sql" | su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$db'" >/dev/null
 # The connection to the 1C stand-in that example/settings.json names.
 su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$db'" >/dev/null <<SQL
-INSERT INTO "Smr1cConnection" ("Id", "Name", "WebServiceUrl", "Login", "Password")
-VALUES ('5d2a4c0e-8f1b-4e6a-9c3d-1a2b3c4d5e6f', '1C stand-in', '$onec_url', 'odata', 'odata');
+INSERT INTO "Smr1cConnection" ("Id", "WebServiceUrl", "Login", "Password")
+VALUES ('5d2a4c0e-8f1b-4e6a-9c3d-1a2b3c4d5e6f', '$onec_url', 'odata', 'odata');
 SQL
 echo "database $db ready"

@@ -2,7 +2,6 @@
 -- and the procedure that BpmSystem.Prepare calls.
 CREATE TABLE "Smr1cConnection" (
 	"Id" uuid PRIMARY KEY DEFAULT gen_random_uuid(),
-	"Name" text NOT NULL DEFAULT '',
 	"WebServiceUrl" text NOT NULL DEFAULT '',
 	"Login" text NOT NULL DEFAULT '',
 	"Password" text NOT NULL DEFAULT '',
