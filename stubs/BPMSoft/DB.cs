@@ -165,7 +165,7 @@ namespace BPMSoft.Core.DB
 			return values.Cast<object>().Select(Parameter).ToArray();
 		}
 
-		public static QueryColumnExpression SourceColumn(string alias, string name)
+		internal static QueryColumnExpression SourceColumn(string alias, string name)
 		{
 			return new QueryColumnExpression(args => QueryColumnExpression.Quote(alias, name));
 		}
@@ -299,10 +299,15 @@ namespace BPMSoft.Core.DB
 		internal NpgsqlCommand CreateCommand(NpgsqlConnection connection)
 		{
 			Arguments.Clear();
-			var command = new NpgsqlCommand(BuildSql(), connection);
-			for (int i = 0; i < Arguments.Count; i++)
+			return CreateCommand(connection, BuildSql(), Arguments);
+		}
+
+		internal static NpgsqlCommand CreateCommand(NpgsqlConnection connection, string sql, List<object> arguments)
+		{
+			var command = new NpgsqlCommand(sql, connection);
+			for (int i = 0; i < arguments.Count; i++)
 			{
-				command.Parameters.AddWithValue("p" + i, Arguments[i]);
+				command.Parameters.AddWithValue("p" + i, arguments[i]);
 			}
 			return command;
 		}

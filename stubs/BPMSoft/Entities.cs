@@ -375,8 +375,7 @@ namespace BPMSoft.Core.Entities
 				case FilterComparisonType.IsNotNull:
 					return column + " IS NOT NULL";
 			}
-			args.Add(Value ?? DBNull.Value);
-			var parameter = "@p" + (args.Count - 1);
+			var parameter = Column.Parameter(Value).Render(args);
 			switch (ComparisonType)
 			{
 				case FilterComparisonType.NotEqual: return column + " <> " + parameter;
@@ -496,19 +495,14 @@ namespace BPMSoft.Core.Entities
 			var where = Filters.Render(this, args);
 			if (primaryColumnValue != null)
 			{
-				args.Add(primaryColumnValue);
-				where += " AND " + QueryColumnExpression.Quote("t", _schema.PrimaryColumn.Name) + " = @p" + (args.Count - 1);
+				where += " AND " + QueryColumnExpression.Quote("t", _schema.PrimaryColumn.Name) + " = " + Column.Parameter(primaryColumnValue).Render(args);
 			}
 			var sql = "SELECT " + columns + " FROM " + QueryColumnExpression.Quote(_schema.Name) + " AS \"t\"" +
 				string.Concat(_joins.Values) + " WHERE " + where + (ChunkSize > 0 ? " LIMIT " + ChunkSize : "");
 			var result = new EntityCollection();
 			using (var executor = userConnection.EnsureDBConnection())
-			using (var command = new NpgsqlCommand(sql, executor.Connection))
+			using (var command = Query.CreateCommand(executor.Connection, sql, args))
 			{
-				for (int i = 0; i < args.Count; i++)
-				{
-					command.Parameters.AddWithValue("p" + i, args[i]);
-				}
 				using (var reader = command.ExecuteReader())
 				{
 					while (reader.Read())
