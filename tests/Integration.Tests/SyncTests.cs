@@ -170,11 +170,17 @@ namespace Integration.Tests
 				"UPDATE \"Account\" SET \"Phone\" = '+7 2' WHERE \"Code\" = 'К-001';" +
 				"INSERT INTO \"Order\" (\"Id\", \"Number\", \"Date\", \"AccountId\", \"Amount\") VALUES (@p1, 'CRM-1', '2026-12-01', @p0, 15000);" +
 				"INSERT INTO \"OrderProduct\" (\"OrderId\", \"ProductId\", \"Quantity\", \"Amount\") SELECT @p1, \"Id\", 3, 15000 FROM \"Product\" WHERE \"Code\" = '00-002';" +
-				"UPDATE \"SmrSyncObject\" SET \"PostDocument\" = true WHERE \"Name\" = 'Заказы в 1С'", newAccount, newOrder);
+				"UPDATE \"SmrSyncObject\" SET \"PostDocument\" = true WHERE \"Name\" = 'Заказы в 1С';" +
+				"INSERT INTO \"Product\" (\"Id\", \"Name\", \"Code\", \"Article\") VALUES (@p2, 'Тумба', '00-010', 'Завод Юг')", newAccount, newOrder, Guid.NewGuid());
+			new DbSyncSettingStorage(_userConnection).WriteObjects(_settingId, new SyncSettingSerializer().DeserealizeObjects("[{\"Name\": \"Номенклатура в 1С\", " +
+				"\"IsActive\": true, \"BpmSchema\": \"Product\", \"OneCSchema\": \"Catalog_Номенклатура\", \"Direction\": \"BFDA1383-70EF-4319-B9F8-F5409F10D9F7\", \"SerializedFilters\": \"\", " +
+				"\"Mappings\": [{\"Name\": \"Article - Производитель\", \"IsActive\": true, \"Type\": \"22EA7267-E58B-481F-8011-00F0A73AE507\", " +
+				"\"Column1C\": \"Производитель\", \"ColumnBpm\": \"Article\", \"ColumnType\": 1, \"ColumnReference\": \"\"}]}]"));
 
 			Run();
 			var account = OneCRecord("Catalog_Контрагенты", r => (string)r["Code"] == "К-100");
 			var document = OneCRecord("Document_ЗаказКлиента", r => (string)r["Number"] == "CRM-1");
+			var product = OneCRecord("Catalog_Номенклатура", r => (string)r["Производитель"] == "Завод Юг");
 			_db.Execute("UPDATE \"Order\" SET \"Comment\" = 'Срочно' WHERE \"Id\" = @p0", newOrder);
 			Run();
 
@@ -190,6 +196,7 @@ namespace Integration.Tests
 			Assert.Equal((true, "Срочно"), ((bool)posted["Posted"], (string)posted["Комментарий"]));
 			Assert.Single((JArray)posted["Товары"]);
 			Assert.Equal(1L, _db.Scalar("SELECT count(*) FROM \"OrderProduct\" WHERE \"OrderId\" = @p0", newOrder));
+			Assert.Equal("Edm.String", (string)product?["Производитель_Type"]);
 		}
 
 		[Fact]
