@@ -277,7 +277,8 @@ namespace OneCOData
 			var pairs = keys.Contains('=')
 				? keys.Split(',').Select(p => p.Split(new[] { '=' }, 2)).ToList()
 				: new List<string[]> { new[] { _types[set].Keys[0], keys } };
-			return pairs.All(p => SameValue(record[p[0].Trim()], Regex.Replace(p[1].Trim(), @"^(guid|datetime)?'(.*)'$", "$2")));
+			// Key values are OData literals: guid'...', datetime'...', 'text', numbers, true, false.
+			return pairs.All(p => Regex.IsMatch(p[1].Trim(), @"^((guid|datetime)?'.*'|-?[0-9.]+|true|false)$") && SameValue(record[p[0].Trim()], Regex.Replace(p[1].Trim(), @"^(guid|datetime)?'(.*)'$", "$2")));
 		}
 
 		private static bool SameValue(JToken token, string value)

@@ -73,6 +73,9 @@ namespace Integration.Tests
 			parentFilter.Add(Filter(metadata.GetSchemaByName(Document).GetColumn("Posted"), ComparisonType.Equal, true));
 			var rowFilter = new FilterCollection();
 			rowFilter.Add(Filter(rows.GetColumn("LineNumber"), ComparisonType.Greater, 1));
+			var rowGroup = new FilterCollection { LogicalOperation = LogicalOperation.Or };
+			rowGroup.Add(Filter(rows.GetColumn("Количество"), ComparisonType.Less, 5.0));
+			rowFilter.Add(rowGroup);
 			var tableQuery = new Query(rows) { ParentFilters = parentFilter, Filters = rowFilter };
 			tableQuery.Columns.Add(rows.GetColumn("Ref_Key"));
 			tableQuery.Columns.Add(rows.GetColumn("Количество"));
@@ -80,7 +83,7 @@ namespace Integration.Tests
 			var balanceQuery = new Query(metadata.GetSchemaByName(Stock + "_Balance")) { Filters = null };
 			balanceQuery.Columns.Add(balanceQuery.Schema.GetColumn("КоличествоBalance"));
 
-			Assert.Equal(Document + "/?&$select=Товары/Ref_Key,Товары/Количество&$filter=(Posted eq true) and (Товары/LineNumber gt 1)", builder.BuildQueryString(tableQuery));
+			Assert.Equal(Document + "/?&$select=Товары/Ref_Key,Товары/Количество&$filter=(Posted eq true) and (Товары/LineNumber gt 1 and (Товары/Количество lt 5))", builder.BuildQueryString(tableQuery));
 			Assert.Equal(Prices + "/SliceLast()/?", builder.BuildQueryString(sliceQuery));
 			Assert.Equal(Stock + "/Balance()/?&$select=КоличествоBalance", builder.BuildQueryString(balanceQuery));
 		}
@@ -88,7 +91,13 @@ namespace Integration.Tests
 		[Fact]
 		public void MetadataConverterReadsReferencesTablePartsCompositesAndRegisterFunctions()
 		{
-			var metadata = ParseSample();
+			// A function import with no parameter, converted twice by one converter.
+			var xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "metadata.xml"))
+				.Replace("</EntityContainer>", "<FunctionImport Name=\"Версия\" IsBindable=\"false\" ReturnType=\"Edm.String\"/></EntityContainer>");
+			var xmlSchema = new MetadataParser().ParseXmlMetadata(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
+			var converter = new MetadataConverter();
+			converter.Convert(xmlSchema);
+			var metadata = (Metadata)converter.Convert(xmlSchema);
 
 			Assert.Equal("Catalog_Номенклатура", ((Column)metadata.GetSchemaByName(Catalog).GetColumn("ОсновнойТовар_Key")).Reference.Name);
 			Assert.Equal("Наименование", metadata.GetSchemaByName(Catalog).GetColumn("Description").DisplayName);

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Integration.Core;
 using Integration._1C.Metadata;
@@ -22,7 +24,7 @@ namespace Integration._1C
                 sb.Append(column.Name);
                 sb.Append("=");
                 var key = entity.Get(column);
-                sb.Append(key);
+                sb.Append(KeyToString(column, key));
                 i++;
                 if (i < keyColumnsSize)
                 {
@@ -46,7 +48,7 @@ namespace Integration._1C
                 sb.Append(column.Name);
                 sb.Append("=");
                 var key = entity.Get(column);
-                sb.Append(key);
+                sb.Append(KeyToString(column, key));
                 i++;
                 if (i < keyColumnsSize)
                 {
@@ -56,6 +58,21 @@ namespace Integration._1C
             sb.Append(")/Post");
             sb.Append("?PostingModeOperational=false");
             return sb.ToString();
+        }
+
+        private static string KeyToString(IColumn column, object key)
+        {
+            switch (column.Type)
+            {
+                case BaseType.Guid:
+                    return string.Format("guid'{0}'", key);
+                case BaseType.String:
+                    return "'" + ((string) key)?.Replace("'", "''") + "'";
+                case BaseType.DateTime:
+                    return "datetime'" + ((DateTime) key).ToString("s") + "'";
+                default:
+                    return System.Convert.ToString(key, CultureInfo.InvariantCulture);
+            }
         }
     }
 }

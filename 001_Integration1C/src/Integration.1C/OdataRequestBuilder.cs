@@ -58,6 +58,8 @@ namespace Integration._1C
                         return "''";
                     return ((double) queryFilter.Value).ToString(CultureInfo.InvariantCulture);
                 case BaseType.Boolean:
+                    if (queryFilter.ComparisonType == ComparisonType.IsNull || queryFilter.ComparisonType == ComparisonType.IsNotNull)
+                        return "false";
                     return ((bool) queryFilter.Value).ToString().ToLower();
                 case BaseType.String:
                     if (queryFilter.ComparisonType == ComparisonType.IsNull || queryFilter.ComparisonType == ComparisonType.IsNotNull)
@@ -82,7 +84,7 @@ namespace Integration._1C
 
         private void AddFilters(StringBuilder sb, IQuery query)
         {
-            if (query.Filters != null)
+            if (query.Filters != null && query.Filters.Filters.Any())
             {
                 sb.Append("&$filter=");
                 sb.Append(SerializeFilters(query.Filters));
@@ -101,7 +103,7 @@ namespace Integration._1C
             if (filterItem.IsGroup)
             {
                 var collection = (FilterCollection)filterItem;
-                return "(" + SerializeFilters(collection) + ")";
+                return "(" + SerializeFilters(collection, prefixColumn) + ")";
             }
             else
             {

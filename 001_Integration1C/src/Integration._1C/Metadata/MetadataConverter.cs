@@ -29,6 +29,9 @@ namespace Integration._1C.Metadata
                 case "ExchangePlan":
                     return ObjectClass.ExchangePlan;
 
+                case "ChartOfAccounts":
+                    return ObjectClass.ChartOfAccounts;
+
                 default:
                     return ObjectClass.Undefined;
             }
@@ -254,6 +257,7 @@ namespace Integration._1C.Metadata
 
         private void LoadAssociations(Xml.XmlSchema xmlMetadata)
         {
+            _associations.Clear();
             foreach (var association in xmlMetadata.Associations)
             {
                 _associations.Add(association.Name, association);

@@ -83,7 +83,8 @@ namespace Integration._1C.Metadata.Xml
                 var parametersNodes = element.Nodes();
                 var parameterNode = parametersNodes.FirstOrDefault(xnode => ((XElement)xnode).Name.LocalName == "Parameter");
                 var parameterElement = (XElement)parameterNode;
-                function.Parameters.Add(
+                if (parameterElement != null)
+                    function.Parameters.Add(
                     new Parameter
                     {
                         Name = parameterElement.Attribute("Name").Value,
