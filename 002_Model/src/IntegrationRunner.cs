@@ -78,6 +78,8 @@ namespace Integration.BpmCrm
 		public RunResult RunByEntity(string schemaName, Guid entityId) 
 		{
 			var list = _settingStorage.GetSyncObjectsForEntity(schemaName);
+			if (list.Count == 0)
+				return new Core.RunResult { IsSuccess = false, Message = "Для объекта " + schemaName + " не настроена интеграция по разделу" };
 			var settingId = list[0].SettingId;
 			var settings = _settingStorage.Read(settingId);
 			var logger = new Logger(_userConnection, settingId);
@@ -151,6 +153,8 @@ namespace Integration.BpmCrm
 			var result = new List<IntegrationConfig>();
 			var config = MakeConfig(syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
 			result.Add(config);
+			//фильтр по записи создается до табличных частей, чтобы они получили его как фильтр родителя
+			config.Filters = config.Filters ?? new FilterCollection();
 			//добавляем конфигурации табличных частей (если есть)
 			AddTableConfigs(config, syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
 			foreach (var cfg in result)

@@ -44,12 +44,12 @@ namespace Integration.Tests
 			}
 			accounts.Rules.Add(new Rule { Name = "lookup", IsActive = true, Serialized =
 				"{\"Conditions\":[{\"Column\":\"ОсновнойТовар_Key\",\"ColumnType\":4,\"ComparisonType\":2,\"Value\":{\"value\":\"" + guid + "\",\"displayValue\":\"Стол\"}}]," +
-				"\"Statements\":[{\"Column\":\"Category\",\"Value\":\"2026-05-01 00:00:00\",\"ColumnType\":6}]}" });
+				"\"Statements\":[{\"Column\":\"Category\",\"Value\":\"2026-05-01 00:00:00\",\"ColumnType\":6},{\"Column\":\"MainProductId\",\"Value\":null,\"ColumnType\":4}]}" });
 
 			storage.Write(setting);
 			storage.WriteObjects(setting.Id, serializer.DeserealizeObjects(
 				"[{\"Name\":\"Ещё\",\"IsActive\":false,\"BpmSchema\":\"Product\",\"OneCSchema\":\"Catalog_Номенклатура\",\"Direction\":\"" + Constants.Direction.BpmToOneC +
-				"\",\"SerializedFilters\":\"\",\"Mappings\":[],\"Rules\":[],\"Priority\":3}]"));
+				"\",\"SerializedFilters\":\"\",\"Mappings\":[],\"Rules\":[],\"Priority\":3,\"PostDocument\":true}]"));
 			var exported = serializer.Deserealize(new StreamReader(serializer.Serialize(storage.Read(setting.Id))).ReadToEnd());
 
 			Assert.Equal(setting.SyncObjects.Select(o => o.Name).Append("Ещё").OrderBy(n => n), exported.SyncObjects.Select(o => o.Name).OrderBy(n => n));
@@ -69,7 +69,8 @@ namespace Integration.Tests
 			var lines = read.SyncObjects.Single(o => o.Name == "Заказы клиентов").TableParts.Single();
 			Assert.Equal(("OrderId", 3), (lines.ParentLinkColumnName, lines.Mappings.Count));
 			Assert.True(read.SyncObjects.Single(o => o.Name == "Контрагенты в 1С").IsOnlySourceRecords);
-			Assert.Equal(3, read.SyncObjects.Single(o => o.Name == "Ещё").Priority);
+			Assert.Equal((3, true), (read.SyncObjects.Single(o => o.Name == "Ещё").Priority, read.SyncObjects.Single(o => o.Name == "Ещё").PostDocument));
+			Assert.Null(readAccounts.Rules.Single(r => r.Name == "lookup").Statements[1].Value);
 			Assert.True(storage.GetIntegrationByEntityAbility("Account"));
 			Assert.False(storage.GetIntegrationByEntityAbility("Product"));
 		}

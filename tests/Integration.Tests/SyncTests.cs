@@ -128,6 +128,15 @@ namespace Integration.Tests
 
 			Assert.True(result.IsSuccess, result.Message);
 			Assert.Equal(("Ромашка-2", "АО Василёк"), ((string)Accounts()["К-001"][2], (string)Accounts()["К-002"][2]));
+
+			// A document with a table part: only that document's lines.
+			_db.Execute("UPDATE \"SmrSyncObject\" SET \"UseBySection\" = true WHERE \"Name\" = 'Заказы клиентов'");
+			Patch1C("Document_ЗаказКлиента(guid'd1000000-0000-4000-8000-000000000002')",
+				new { Товары = new[] { new { Номенклатура_Key = "a1000000-0000-4000-8000-000000000003", Количество = 9, Сумма = 108000 } } });
+			var order = _db.Scalar("SELECT \"Id\" FROM \"Order\" WHERE \"Number\" = 'ЗК-0001'");
+
+			Assert.True(new IntegrationRunner(_userConnection).RunByEntity("Order", (Guid)order).IsSuccess);
+			Assert.Equal(new object[] { 1m }, _db.Rows("SELECT op.\"Quantity\" FROM \"OrderProduct\" op JOIN \"Order\" o ON o.\"Id\" = op.\"OrderId\" WHERE o.\"Number\" = 'ЗК-0002'").Select(r => r[0]));
 		}
 
 		[Fact]

@@ -76,6 +76,8 @@ namespace Integration.BpmCrm
 				esq.AddAllSchemaColumns(true);
 				esq.AddColumn("ModifiedOn");
 				Entity esqEntity = esq.GetEntity(_userConnection, entityId);
+				if (esqEntity == null)
+					return;
 				esqEntity.UseAdminRights = false;
 				esqEntity.Delete();
 			}

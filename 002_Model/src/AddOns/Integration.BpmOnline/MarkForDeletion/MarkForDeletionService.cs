@@ -69,14 +69,11 @@ namespace Integration.BpmCrm
                     {
                         client.MarkForDeletionEntry(url);
                     }
+                    _storage.DeleteMarkForDeletionEntity(entity);
                 }
                 catch(Exception e)
                 {
                     _logger.Error(e.ToString());
-                }
-                finally
-                {
-                    _storage.DeleteMarkForDeletionEntity(entity);
                 }
             }
         }

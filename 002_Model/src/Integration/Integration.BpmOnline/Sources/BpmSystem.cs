@@ -70,6 +70,8 @@ namespace Integration.BpmOnline
 				esq.AddAllSchemaColumns(true);
 				esq.AddColumn("ModifiedOn"); // Для возможности конвейера изменений обратиться к полю.
 				var esqEntry = esq.GetEntity(_userConnection, keyValue);
+				if (esqEntry == null)
+					return;
 				esqEntry.UseAdminRights = false;
 				esqEntry.Delete();
 			}

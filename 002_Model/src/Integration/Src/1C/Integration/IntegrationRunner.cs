@@ -66,7 +66,10 @@ namespace Integration.BpmOnline
 
 		public RunResult RunByEntity(string schemaName, Guid entityId)
 		{
-			Guid settingId = _settingStorage.GetSyncObjectsForEntity(schemaName)[0].SettingId;
+			var objectsInSetting = _settingStorage.GetSyncObjectsForEntity(schemaName);
+			if (objectsInSetting.Count == 0)
+				return new RunResult { IsSuccess = false, Message = "Для объекта " + schemaName + " не настроена интеграция по разделу" };
+			Guid settingId = objectsInSetting[0].SettingId;
 
 			var settings = _settingStorage.Read(settingId);
 
@@ -75,9 +78,9 @@ namespace Integration.BpmOnline
 			try
 			{
 				ValidateSettings(settings);
-				ValdateSyncObjects(settings.SyncObjects.Where(o => o.IsActive && o.UseBySection).ToList());
+				ValdateSyncObjects(settings.SyncObjects.Where(o => o.IsActive && o.UseBySection && o.BpmSchema == schemaName).ToList());
 
-				var integrationConfigs = PrepareIntegrationEntityConfigs(settings, entityId, logger);
+				var integrationConfigs = PrepareIntegrationEntityConfigs(settings, entityId, schemaName, logger);
 				var systemRunner = new Core.IntegrationRunner(logger, _syncHistory);
 
 				return systemRunner.Run(integrationConfigs, false);
@@ -101,7 +104,7 @@ namespace Integration.BpmOnline
 			update.Execute();
 		}
 
-		private IList<IntegrationConfig> PrepareIntegrationEntityConfigs(SyncSetting settings, Guid entityId, ILogger logger)
+		private IList<IntegrationConfig> PrepareIntegrationEntityConfigs(SyncSetting settings, Guid entityId, string schemaName, ILogger logger)
 		{
 			var bpmMetadata = new
 				Metadata.Metadata(_userConnection.EntitySchemaManager);
@@ -117,7 +120,7 @@ namespace Integration.BpmOnline
 			var bpmSystem = new BpmSystem(_userConnection);
 
 			var configs = new List<IntegrationConfig>();
-			foreach (var tableObject in settings.SyncObjects.Where(o => o.UseBySection && o.IsActive).OrderByDescending(o => o.Priority).ToArray())
+			foreach (var tableObject in settings.SyncObjects.Where(o => o.UseBySection && o.IsActive && o.BpmSchema == schemaName).OrderByDescending(o => o.Priority).ToArray())
 			{
 				var entityTableConfig = MakeConfig(tableObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 				AddFilterByEntity(entityTableConfig, entityId);

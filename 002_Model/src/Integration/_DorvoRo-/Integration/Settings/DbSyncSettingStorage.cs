@@ -50,6 +50,7 @@ namespace Integration.BpmCrm.Settings
 						.Set("UseSignal", Column.Parameter(syncObject.UseSignal))
 						.Set("Priority", Column.Parameter(syncObject.Priority))
 						.Set("UseBySection", Column.Parameter(syncObject.UseBySection))
+						.Set("PostDocument", Column.Parameter(syncObject.PostDocument))
 						.Set("IsOnlySourceRecords", Column.Parameter(syncObject.IsOnlySourceRecords))
 						.Set("SettingId", Column.Parameter(settingsId))
 						.Execute();
@@ -536,7 +537,7 @@ namespace Integration.BpmCrm.Settings
 						condition.Value = DateTime.Parse((string)condition.Value);
 						break;
 					case BaseType.Multitype:
-						if (condition.ColumnMultiType == BaseType.Guid)
+						if (condition.ColumnMultiType == BaseType.Guid && condition.Value != null)
 						{
 							var lookupJObject = (Newtonsoft.Json.Linq.JObject) condition.Value;
 							condition.Value = lookupJObject["value"].ToObject<Guid>();
@@ -551,13 +552,16 @@ namespace Integration.BpmCrm.Settings
 				{
 					case BaseType.Guid:
 						var lookupJObject = (Newtonsoft.Json.Linq.JObject)statementJson.Value;
-						statementJson.Value = lookupJObject["value"].ToObject<Guid>();
+						if (lookupJObject != null)
+						{
+							statementJson.Value = lookupJObject["value"].ToObject<Guid>();
+						}
 						break;
 					case BaseType.DateTime:
 						statementJson.Value = DateTime.Parse((string)statementJson.Value);
 						break;
 					case BaseType.Multitype:
-						if (statementJson.ColumnMultiType == BaseType.Guid)
+						if (statementJson.ColumnMultiType == BaseType.Guid && statementJson.Value != null)
 						{
 							var multiLookupJObject = (Newtonsoft.Json.Linq.JObject)statementJson.Value;
 							statementJson.Value = multiLookupJObject["value"].ToObject<Guid>();

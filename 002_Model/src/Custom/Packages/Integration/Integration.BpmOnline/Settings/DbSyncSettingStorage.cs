@@ -69,6 +69,7 @@ namespace Integration.BpmOnline.Settings
 					.Set("UseSignal", Column.Parameter(o.UseSignal))
 					.Set("Priority", Column.Parameter(o.Priority))
 					.Set("UseBySection", Column.Parameter(o.UseBySection))
+					.Set("PostDocument", Column.Parameter(o.PostDocument))
 					.Set("IsOnlySourceRecords", Column.Parameter(o.IsOnlySourceRecords))
 					.Set("SettingId", Column.Parameter(settingsId)).Execute();
 				WriteMappings(o);
@@ -385,6 +386,7 @@ namespace Integration.BpmOnline.Settings
 				.Column("Priority")
 				.Column("PostDocument")
 				.Column("UseBySection")
+				.Column("IsOnlySourceRecords")
 				.Where("SettingId").IsEqual(Column.Parameter(setting.Id));
 			using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection())
 			{
@@ -404,6 +406,7 @@ namespace Integration.BpmOnline.Settings
 							Priority = reader.GetInt32(8),
 							PostDocument = reader.GetBoolean(9),
 							UseBySection = reader.GetBoolean(10),
+							IsOnlySourceRecords = reader.GetBoolean(11),
 							SerializedFilters = reader.GetString(6)
 						};
 						setting.SyncObjects.Add(syncObject);
