@@ -165,6 +165,7 @@ namespace Integration.Tests
 			config.Rules.Add(Rule("big", ("Name", ComparisonType.Contain, "Ltd"), ("Qty", ComparisonType.Greater, 5.0)));
 			config.Rules.Add(Rule("no owner", ("Owner_Key", ComparisonType.IsNull, null)));
 			config.Rules.Add(Rule("not-ltd", ("Name", ComparisonType.NotContain, "Ltd"), ("Qty", ComparisonType.LessOrEqual, 5.0)));
+			config.Rules.Add(Rule("never", ("Owner_Key", ComparisonType.IsNotNull, null), ("Qty", ComparisonType.Greater, 100.0)));
 			var data = new Data(_source) { Entities = new List<IEntity>
 			{
 				Make(_source, "Ref_Key", Guid.NewGuid(), "Name", "Acme Ltd", "Qty", 9.0, "Owner_Key", Guid.NewGuid()),
@@ -188,6 +189,7 @@ namespace Integration.Tests
 			Assert.Equal("1.500_" + guid, Make(schema, "Price", 1.5, "Ref_Key", guid).GetId(keys));
 			Assert.Equal("1.500_null", Make(schema, "Price", 1.5, "Ref_Key", null).GetId(keys));
 			Assert.Equal(guid.ToString(), Make(schema, "Ref_Key", guid).GetId(new List<IColumn> { schema.PrimaryColumn }));
+			Assert.Equal("null", Make(schema, "Ref_Key", null).GetId(new List<IColumn> { schema.PrimaryColumn }));
 		}
 
 		[Fact]
@@ -249,6 +251,33 @@ namespace Integration.Tests
 			Guid changed = Guid.NewGuid();
 
 			Assert.Equal(new[] { "insert added", "update " + changed, "delete " + Guid.Empty }, Save(true, (changed, "new"), (null, "added")));
+		}
+
+		private class BrokenTarget : MemorySystem, ITarget, IUpdateMetricsHandler
+		{
+			public IntegrationMetrics Last;
+
+			void ITarget.Commit() => throw new InvalidOperationException("commit refused");
+
+			public void Handle(IntegrationMetrics metrics) => Last = metrics;
+		}
+
+		[Fact]
+		public void RunnerCountsEachRunAfreshAndReportsAFailedRun()
+		{
+			var source = new MemorySystem();
+			source.Records.Add(Make(_source, "Ref_Key", Guid.NewGuid(), "Name", "a", "Qty", 1.0, "Owner_Key", null));
+			var broken = new BrokenTarget();
+			var runner = new IntegrationRunner(new ListLogger(), _history) { UpdateMetricsHandler = broken };
+
+			runner.Run(new List<IntegrationConfig> { Config(source, new MemorySystem()) }, false);
+			var second = runner.Run(new List<IntegrationConfig> { Config(source, new MemorySystem()) }, false);
+			var metrics = (broken.Last.Progress, broken.Last.IntegratedObjectsCount, broken.Last.IntegratedEntitiesCount);
+			var failed = runner.Run(new List<IntegrationConfig> { Config(source, broken) }, false);
+
+			Assert.True(second.IsSuccess);
+			Assert.Equal((100, 1, 1), metrics);
+			Assert.Equal((false, "commit refused"), (failed.IsSuccess, failed.Message));
 		}
 
 		[Fact]

@@ -28,6 +28,7 @@ namespace Integration.Core
             ValidateConfigs(integrationConfigs);
             
             var startedTime = DateTime.Now;
+            Exception runError = null;
             try
             {
                 if (integrationConfigs.Count > 0)
@@ -35,6 +36,10 @@ namespace Integration.Core
                     _metrics.ObjectsCount = integrationConfigs.Count;
                     _metrics.Status = IntegrationStatus.Running;
                     _metrics.CounterInfo = new List<IntegrationCounter>();
+                    _metrics.IntegratedEntitiesCount = 0;
+                    _metrics.IntegratedObjectsCount = 0;
+                    _metrics.SystemsCommitFinished = false;
+                    _targetSystems.Clear();
                     
                     _logger.LogInformation($"Launch integration. Count of objects: {integrationConfigs.Count}");
 
@@ -79,6 +84,7 @@ namespace Integration.Core
                         catch (Exception e)
                         {
                             _logger.LogError(e.Message + " \nStackTrace" + e.StackTrace);
+                            runError = e;
                         }
 
                         _metrics.Status = IntegrationStatus.NotRunning;
@@ -87,7 +93,10 @@ namespace Integration.Core
                     }, isAsync);
                 }
 
-                
+                if (runError != null && !isAsync)
+                {
+                    return new RunResult {IsSuccess = false, Message = runError.Message, StackTrace = runError.StackTrace};
+                }
                 return new RunResult {IsSuccess = true, Message = "OK"};
 
             }

@@ -170,12 +170,12 @@ namespace Integration.Core
                 var value = entity.Get(condition.Column);
                 if (value == null && condition.ComparisonType == ComparisonType.IsNull)
                 {
-                    return true;
+                    continue;
                 }
 
                 if (value != null && condition.ComparisonType == ComparisonType.IsNotNull)
                 {
-                    return true;
+                    continue;
                 }
 
                 if (value == null)

@@ -9,7 +9,7 @@ namespace Integration.Core
         public static string GetId(this IEntity entity, IList<IColumn> keyColumns)
         {
             if (keyColumns.Count == 1)
-                return GetColumnValue(entity.Get(keyColumns[0]));
+                return GetColumnValue(entity.Get(keyColumns[0]) ?? "null");
             else
             {
                 string[] refArray = keyColumns.Select(c =>
