@@ -48,7 +48,7 @@ namespace Integration.Odata
 
         public void EntryCallFunction(string path)
         {
-            _httpClient.Get(path);
+            _httpClient.Get(path).Dispose();
         }
 
         public void DeleteEntry(string path)
