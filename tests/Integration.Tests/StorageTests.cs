@@ -69,7 +69,8 @@ namespace Integration.Tests
 			var lines = read.SyncObjects.Single(o => o.Name == "Заказы клиентов").TableParts.Single();
 			Assert.Equal(("OrderId", 3), (lines.ParentLinkColumnName, lines.Mappings.Count));
 			Assert.True(read.SyncObjects.Single(o => o.Name == "Контрагенты в 1С").IsOnlySourceRecords);
-			Assert.Equal((3, true), (read.SyncObjects.Single(o => o.Name == "Ещё").Priority, read.SyncObjects.Single(o => o.Name == "Ещё").PostDocument));
+			var added = read.SyncObjects.Single(o => o.Name == "Ещё");
+			Assert.Equal((3, true), (added.Priority, added.PostDocument));
 			Assert.Null(readAccounts.Rules.Single(r => r.Name == "lookup").Statements[1].Value);
 			Assert.True(storage.GetIntegrationByEntityAbility("Account"));
 			Assert.False(storage.GetIntegrationByEntityAbility("Product"));
