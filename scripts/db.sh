@@ -21,7 +21,7 @@ export PGOPTIONS="-c client_min_messages=warning"
 psql_su() { su postgres -c "psql -q -v ON_ERROR_STOP=1 $*" >/dev/null; }
 psql_su "-c \"ALTER USER postgres PASSWORD '$password'\""
 psql_su "-c 'DROP DATABASE IF EXISTS \"$db\" WITH (FORCE)' -c 'CREATE DATABASE \"$db\"'"
-cat "$here/stubs/BPMSoft/host.sql" "$here/002_Model/sql/schema.sql" | su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$db'" >/dev/null
+cat "$here/stubs/BPMSoft/host.sql" "$here/src/Integration.BpmCrm/sql/schema.sql" | su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$db'" >/dev/null
 # The connection to the 1C stand-in that example/settings.json names.
 su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$db'" >/dev/null <<SQL
 INSERT INTO "Smr1cConnection" ("Id", "WebServiceUrl", "Login", "Password")
