@@ -2,6 +2,6 @@ namespace Integration.Core
 {
     public interface IDataTransformer
     {
-        ITransformResult Transform(IData sourceData, IIntegrationConfig mapping);
+        ITransformResult Transform(IData sourceData, IIntegrationConfig integrationConfig);
     }
 }

@@ -168,14 +168,14 @@ namespace Integration.Core
         {
             _logger.LogInformation($"Deleting [{transformResult.Schema.Name}] started");
 
-            var mergedUpdatingsMap =
+            var sourceEntitiesMap =
                 GetEntitiesMap(transformResult.ForUpdate.Concat(transformResult.ForInsert).ToList(), config.TargetKeyColumns);
 
             foreach (IEntity targetEntity in targetData.Entities)
             {
                 string targetId = targetEntity.GetId(config.TargetKeyColumns);
                 
-                if (!mergedUpdatingsMap.ContainsKey(targetId))
+                if (!sourceEntitiesMap.ContainsKey(targetId))
                 {
                     try
                     {
@@ -241,13 +241,13 @@ namespace Integration.Core
                 
                 if (detailsBySourceKey.Count > 0)
                 {
-                    foreach (var config2 in tableParts)
+                    foreach (var tablePartConfig in tableParts)
                     {
-                        Prepare(config2);
-                        IData sourceData2 = Extract(config2);
-                        ITransformResult transformResult2 = Transform(sourceData2, config2);
+                        Prepare(tablePartConfig);
+                        IData tablePartData = Extract(tablePartConfig);
+                        ITransformResult tablePartTransformResult = Transform(tablePartData, tablePartConfig);
                         
-                        var allEntities = transformResult2.ForInsert.Concat(transformResult2.ForUpdate).ToList();
+                        var allEntities = tablePartTransformResult.ForInsert.Concat(tablePartTransformResult.ForUpdate).ToList();
                         
                         if (allEntities.Count > 0)
                         {
@@ -264,17 +264,17 @@ namespace Integration.Core
 
                                     foreach (var detail in detailEntities)
                                     {
-                                        if (transformResult2.SourceIds.TryGetValue(detail, out string detailSourceId))
+                                        if (tablePartTransformResult.SourceIds.TryGetValue(detail, out string detailSourceId))
                                         {
                                             data.EntityInSyncHistories.Add(
                                                 new RecordInSyncHistory
                                                 {
-                                                    TargetSchema = config2.TargetSchema,
-                                                    SourceSchema = config2.SourceSchema,
-                                                    Source = config2.Source,
-                                                    Target = config2.Target,
+                                                    TargetSchema = tablePartConfig.TargetSchema,
+                                                    SourceSchema = tablePartConfig.SourceSchema,
+                                                    Source = tablePartConfig.Source,
+                                                    Target = tablePartConfig.Target,
                                                     SourceId = detailSourceId,
-                                                    TargetId = detail.GetId(config2.TargetKeyColumns),
+                                                    TargetId = detail.GetId(tablePartConfig.TargetKeyColumns),
                                                 });
                                         }
                                     }
@@ -529,17 +529,17 @@ namespace Integration.Core
             
             if (transformResult.ForUpdate.Count > 0)
             {
-                IList<IEntity> entitiesForUpadate;
+                IList<IEntity> entitiesForUpdate;
                 if (targetData != null)
                 {
-                    entitiesForUpadate = Merge(transformResult.ForUpdate, targetData.Entities, config.TargetKeyColumns);
+                    entitiesForUpdate = Merge(transformResult.ForUpdate, targetData.Entities, config.TargetKeyColumns);
                 }
                 else
                 {
-                    entitiesForUpadate = transformResult.ForUpdate;
+                    entitiesForUpdate = transformResult.ForUpdate;
                 }
                 
-                foreach (var entity in entitiesForUpadate)
+                foreach (var entity in entitiesForUpdate)
                 {
                     try
                     {

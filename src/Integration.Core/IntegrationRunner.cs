@@ -47,7 +47,6 @@ namespace Integration.Core
                     
                     RunAction(() =>
                     {
-                        var startTime = startedTime;
                         try
                         {
                             foreach (IntegrationConfig config in integrationConfigs)
@@ -79,7 +78,7 @@ namespace Integration.Core
                             }
                             
                             _logger.LogInformation(
-                                $"Integration completed. Total time: {(DateTime.Now - startTime).TotalSeconds} sec.");
+                                $"Integration completed. Total time: {(DateTime.Now - startedTime).TotalSeconds} sec.");
                         }
                         catch (Exception e)
                         {

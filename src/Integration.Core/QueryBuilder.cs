@@ -5,24 +5,24 @@ namespace Integration.Core
 {
     public class QueryBuilder : IQueryBuilder
     {
-        public IQuery BuildSourceQuery(IIntegrationConfig mapping)
+        public IQuery BuildSourceQuery(IIntegrationConfig config)
         {
-            var columns = mapping.Mappings.Where(m => m.Type == MappingType.ColumnToColumn).Select(m => m.SourceColumn)
+            var columns = config.Mappings.Where(m => m.Type == MappingType.ColumnToColumn).Select(m => m.SourceColumn)
                 .ToList();
-            columns.AddRange(mapping.SourceKeyColumns);
+            columns.AddRange(config.SourceKeyColumns);
             columns.AddRange(columns.Where(m => m.Type == BaseType.Multitype)
-                .Select(m => mapping.SourceSchema.GetColumn(m.Name + "_Type")).ToList());
+                .Select(m => config.SourceSchema.GetColumn(m.Name + "_Type")).ToList());
 
-            if (mapping.Rules != null)
+            if (config.Rules != null)
             {
-                columns.AddRange(mapping.Rules.SelectMany(r => r.If.Select(c => c.Column)));
+                columns.AddRange(config.Rules.SelectMany(r => r.If.Select(c => c.Column)));
             }
 
-            var query = new Query(mapping.SourceSchema);
+            var query = new Query(config.SourceSchema);
             query.Columns.UnionWith(columns);
-            query.Filters = mapping.Filters;
-            query.ParentFilters = mapping.ParentFilters;
-            query.Function = mapping.Function;
+            query.Filters = config.Filters;
+            query.ParentFilters = config.ParentFilters;
+            query.Function = config.Function;
             return query;
         }
 

@@ -29,11 +29,7 @@ namespace Integration.Core
 
         public IDictionary<string, object> ToDictionary()
         {
-            return _columnValues.ToDictionary(kvp =>
-            {
-                var res = kvp.Key.Name; 
-                return res;
-            }, kvp => kvp.Value);
+            return _columnValues.ToDictionary(kvp => kvp.Key.Name, kvp => kvp.Value);
         }
 
         public object Get(IColumn column)

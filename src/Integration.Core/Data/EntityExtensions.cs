@@ -33,11 +33,11 @@ namespace Integration.Core
             return value.ToString();
         }
 
-        public static bool IsAllColumnsIsFilled(this Entity targetEntity, IList<IColumn> сolumns)
+        public static bool IsAllColumnsIsFilled(this Entity targetEntity, IList<IColumn> columns)
         {
-            if (сolumns.Count > 1)
+            if (columns.Count > 1)
             {
-                foreach (var key in сolumns)
+                foreach (var key in columns)
                 {
                     if (!targetEntity.TryGet(key, out var targetValue))
                     {
