@@ -9,12 +9,12 @@ namespace Integration._1C
 {
     public static class EntityPathGenerator
     {
-        private const int MaxEntityPathLenght = 128;
+        private const int MaxEntityPathLength = 128;
 
         public static string GenerateEntityPath(IEntity entity, IList<IColumn> keyColumns)
         {
             var schema = (Schema)entity.Schema;
-            var sb = new StringBuilder(MaxEntityPathLenght);
+            var sb = new StringBuilder(MaxEntityPathLength);
             sb.Append(schema.Name);
             sb.Append("(");
             var keyColumnsSize = keyColumns.Count;
@@ -38,7 +38,7 @@ namespace Integration._1C
         public static string GenerateDocumentPostEntityPath(IEntity entity, IList<IColumn> keyColumns)
         {
             var schema = (Schema)entity.Schema;
-            var sb = new StringBuilder(MaxEntityPathLenght);
+            var sb = new StringBuilder(MaxEntityPathLength);
             sb.Append(schema.Name);
             sb.Append("(");
             var keyColumnsSize = keyColumns.Count;

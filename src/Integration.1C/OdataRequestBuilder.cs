@@ -9,7 +9,7 @@ namespace Integration._1C
 {
     public class OdataRequestBuilder : IOdataRequestBuilder
     {
-        private const int MaxRequestLenght = 128;
+        private const int MaxRequestLength = 128;
 
         private void AddSelect(StringBuilder sb, IQuery query)
         {
@@ -132,7 +132,7 @@ namespace Integration._1C
         private string BuildQuery(IQuery query)
         {
             var schema = (Schema)query.Schema;
-            var sb = new StringBuilder(MaxRequestLenght);
+            var sb = new StringBuilder(MaxRequestLength);
             if (schema.FromFunction != null)
             {
                 var splitted = schema.Name.Split('_');
@@ -145,7 +145,7 @@ namespace Integration._1C
             }
             else
             {
-                sb.Append(((Schema) query.Schema).Name);
+                sb.Append(schema.Name);
                 if (query.Function != null)
                 {
                     sb.Append("/");
@@ -162,7 +162,7 @@ namespace Integration._1C
         private string BuildTablePartQuery(IQuery query)
         {
             var schema = (Schema)query.Schema;
-            var sb = new StringBuilder(MaxRequestLenght);
+            var sb = new StringBuilder(MaxRequestLength);
             sb.Append(schema.ParentSchema.Name);
             sb.Append("/?");
             AddTablePartSelect(sb, query);

@@ -80,8 +80,8 @@ namespace Integration._1C
 
                 if (j.TryGetValue(schema.DisplayName, out var value))
                 {
-                    var junk = (JArray)value;
-                    data.AddRange(junk.ToObject<List<Dictionary<string, object>>>());
+                    var rows = (JArray)value;
+                    data.AddRange(rows.ToObject<List<Dictionary<string, object>>>());
 				}
             }
 

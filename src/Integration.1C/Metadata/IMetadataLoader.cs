@@ -4,6 +4,6 @@ namespace Integration._1C.Metadata
 {
     public interface IMetadataLoader
     {
-        Integration._1C.Metadata.Xml.XmlSchema GetXmMetadata();
+        Integration._1C.Metadata.Xml.XmlSchema GetXmlMetadata();
     }
 }

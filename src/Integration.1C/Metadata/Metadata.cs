@@ -39,7 +39,7 @@ namespace Integration._1C.Metadata
         public static IMetadata Load(IHttpClient client)
         {
             IMetadataLoader loader = new MetadataLoader(client);
-            var metadataSchema = loader.GetXmMetadata(); 
+            var metadataSchema = loader.GetXmlMetadata(); 
             IMetadataConverter metadataConverter = new MetadataConverter();
             var metadata = metadataConverter.Convert(metadataSchema);
             return metadata;

@@ -277,8 +277,8 @@ namespace Integration._1C.Metadata
                         var startIndex = property.Type.IndexOf('.');
                         var xmltypeName = property.Type.Substring(startIndex + 1, property.Type.Length - startIndex - 2);
                         var nameParts = xmltypeName.Split('_');
-                        var rowIndex = nameParts.Last() == "RowType";
-                        if (rowIndex)
+                        var isRowType = nameParts.Last() == "RowType";
+                        if (isRowType)
                         {
                             var tableTypeName = string.Join("_", nameParts, 0, nameParts.Length - 1);
 

@@ -9,17 +9,17 @@ namespace Integration._1C.Metadata
         private readonly IHttpClient _httpClient;
         private readonly MetadataParser _metadataParser;
 
-        public MetadataLoader(IHttpClient httpclient)
+        public MetadataLoader(IHttpClient httpClient)
         {
-            _httpClient = httpclient;
+            _httpClient = httpClient;
             _metadataParser = new MetadataParser();
         }
-        public XmlSchema GetXmMetadata()
+        public XmlSchema GetXmlMetadata()
         {
-            using (var httpresponce = _httpClient.Get("$metadata"))
+            using (var httpResponse = _httpClient.Get("$metadata"))
             {
                 XmlSchema schema;
-                using (var stream = httpresponce.GetResponseStream())
+                using (var stream = httpResponse.GetResponseStream())
                 {
                     schema = _metadataParser.ParseXmlMetadata(stream);
                 }
