@@ -100,15 +100,15 @@ namespace Integration.BpmCrm
 				{
 					if (filterItem.IsGroup)
 					{
-						var nesFilters = (FilterCollection)filterItem;
-						var nesEsqFilters = new EntitySchemaQueryFilterCollection(esqFilters.ParentQuery);
-						ApplyFilters(nesEsqFilters, nesFilters);
-						esqFilters.Add(nesEsqFilters);
+						var nestedFilters = (FilterCollection)filterItem;
+						var nestedEsqFilters = new EntitySchemaQueryFilterCollection(esqFilters.ParentQuery);
+						ApplyFilters(nestedEsqFilters, nestedFilters);
+						esqFilters.Add(nestedEsqFilters);
 					}
 					else
 					{
-						var esqFilter = (Integration.Core.QueryFilter)filterItem;
-						ApplyFilter(esqFilters, esqFilter);
+						var queryFilter = (Integration.Core.QueryFilter)filterItem;
+						ApplyFilter(esqFilters, queryFilter);
 					}
 				}
 			}
@@ -207,11 +207,11 @@ namespace Integration.BpmCrm
 
 		public void Prepare(ISchema schema)
 		{
-			var insertHistoryTriggerStoreProc =
+			var deleteHistoryTriggerProcedure =
 				(StoredProcedure)new StoredProcedure(_userConnection, "tsp_CreateDeleteConnectorHistoryTrigger")
 					.WithParameter("SchemaTableName", schema.Name);
-			insertHistoryTriggerStoreProc.PackageName = _userConnection.DBEngine.SystemPackageName;
-			insertHistoryTriggerStoreProc.Execute();
+			deleteHistoryTriggerProcedure.PackageName = _userConnection.DBEngine.SystemPackageName;
+			deleteHistoryTriggerProcedure.Execute();
 		}
 	}
 }

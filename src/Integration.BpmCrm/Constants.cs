@@ -11,7 +11,7 @@ namespace Integration.BpmCrm
 		public const string LogMessageLicensesNotFoundForCurrentUser = "Not found a license for the current user";
 		public static class SyncHistory
 		{
-			public const string IntegrationHistoryTableName = "ValmevioSyncHistory";
+			public const string IntegrationHistoryTableName = "SmrSyncHistory";
 
 			public const string LocalIdColumnName = "LocalId";
 
@@ -29,7 +29,7 @@ namespace Integration.BpmCrm
 
 		public static class Logger
 		{
-			public const string TableName = "Valmevio1cLog";
+			public const string TableName = "Smr1cLog";
 
 			public const string NumberColumnName = "Number";
 

@@ -46,7 +46,7 @@ namespace Integration.BpmCrm
 				var settings = _settingStorage.Read(settingId);
 				logger.LogInformation("Validate settings");
 				ValidateSettings(settings);
-				ValdateSyncObjects(settings.SyncObjects.Where(o => o.IsActive).ToList());
+				ValidateSyncObjects(settings.SyncObjects.Where(o => o.IsActive).ToList());
 				var integrationConfigs = PrepareIntegrationConfigs(settings, logger);
 				var runner = new Core.IntegrationRunner(logger, _syncHistory)
 				{
@@ -86,7 +86,7 @@ namespace Integration.BpmCrm
 			try
 			{
 				ValidateSettings(settings);
-				ValdateSyncObjects(settings.SyncObjects.Where(o => o.IsActive && o.UseBySection && o.BpmSchema == schemaName).ToList());
+				ValidateSyncObjects(settings.SyncObjects.Where(o => o.IsActive && o.UseBySection && o.BpmSchema == schemaName).ToList());
 				var integrationConfigs = PrepareIntegrationEntityConfigs(settings, entityId, schemaName, logger);
 				var runner = new Core.IntegrationRunner(logger, _syncHistory);
 				return runner.Run(integrationConfigs, false);
@@ -148,15 +148,15 @@ namespace Integration.BpmCrm
 		}
 		
 		private IList<IntegrationConfig> GetMainAndTablePartsConfigsForEntity(SyncObject syncObject,
-			_1C.OneCSystem _1CSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata, Guid entityId)
+			_1C.OneCSystem oneCSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata, Guid entityId)
 		{
 			var result = new List<IntegrationConfig>();
-			var config = MakeConfig(syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+			var config = MakeConfig(syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 			result.Add(config);
 			//фильтр по записи создается до табличных частей, чтобы они получили его как фильтр родителя
 			config.Filters = config.Filters ?? new FilterCollection();
 			//добавляем конфигурации табличных частей (если есть)
-			AddTableConfigs(config, syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+			AddTableConfigs(config, syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 			foreach (var cfg in result)
 			{
 				AddFilterByEntity(cfg, entityId, config.TargetSchema, config.SourceKeyColumns[0]);
@@ -215,20 +215,20 @@ namespace Integration.BpmCrm
 			return sortedConfigs;
 		}
 		
-		private IList<IntegrationConfig> MakeConfigs(IList<SyncObject> syncObjects, _1C.OneCSystem _1CSystem,
+		private IList<IntegrationConfig> MakeConfigs(IList<SyncObject> syncObjects, _1C.OneCSystem oneCSystem,
 			BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
-			const int approximateCtorSizeConst = 4;
-			var configs = new List<IntegrationConfig>(approximateCtorSizeConst);
+			const int initialCapacity = 4;
+			var configs = new List<IntegrationConfig>(initialCapacity);
 			var activeSyncObjects = syncObjects.Where(o => o.IsActive).ToList();
 			IntegrationConfig config;
 			foreach (var syncObject in activeSyncObjects)
 			{
-				config = MakeConfig(syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				config = MakeConfig(syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 				AddCommitFunction(config, syncObject);
 				configs.Add(config);
-				AddTableConfigs(config, syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
-				AddRegisterConfigs(configs, syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				AddTableConfigs(config, syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				AddRegisterConfigs(configs, syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 			}
 			return configs;
 		}
@@ -241,7 +241,7 @@ namespace Integration.BpmCrm
 		}
 		
 		private void AddTableConfigs(IntegrationConfig config, SyncObject syncObject,
-			_1C.OneCSystem _1CSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
+			_1C.OneCSystem oneCSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			var activeTableParts = syncObject.TableParts.Where(o => o.IsActive).ToList();
 			if (activeTableParts.Count > 0)
@@ -249,7 +249,7 @@ namespace Integration.BpmCrm
 				config.TablePartConfigs = new List<IIntegrationConfig>();
 				foreach (var tableObject in activeTableParts)
 				{
-					var tableConfig = MakeConfig(tableObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+					var tableConfig = MakeConfig(tableObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 					tableConfig.ParentFilters = config.Filters;
 					AddTableParentLinkMapping(tableObject, tableConfig);
 					config.TablePartConfigs.Add(tableConfig);
@@ -257,13 +257,13 @@ namespace Integration.BpmCrm
 			}
 		}
 		
-		private void AddRegisterConfigs(IList<IntegrationConfig> configs, SyncObject syncObject, _1C.OneCSystem _1CSystem,
+		private void AddRegisterConfigs(IList<IntegrationConfig> configs, SyncObject syncObject, _1C.OneCSystem oneCSystem,
 			BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			var activeRegisters = syncObject.Registers.Where(o => o.IsActive).ToList();
 			foreach (var registerObject in activeRegisters)
 			{
-				var registerConfig = MakeConfig(registerObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				var registerConfig = MakeConfig(registerObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 				if (registerObject.IsCallFunction)
 				{
 					var registerFunction = ((_1C.Metadata.Schema)registerConfig.SourceSchema).Functions.FirstOrDefault(f => f.Name == registerObject.Function);
@@ -302,7 +302,7 @@ namespace Integration.BpmCrm
 			});
 		}
 		
-		private IntegrationConfig MakeConfig(SyncObject syncObject, _1C.OneCSystem _1CSystem,
+		private IntegrationConfig MakeConfig(SyncObject syncObject, _1C.OneCSystem oneCSystem,
 			BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			ISource source;
@@ -314,7 +314,7 @@ namespace Integration.BpmCrm
 			if (syncObject.Direction == Constants.Direction.BpmToOneC)
 			{
 				source = bpmSystem;
-				target = _1CSystem;
+				target = oneCSystem;
 				sourceSchema = bpmSchema;
 				targetSchema = oneCSchema;
 				sourceKeyColumns = MakeBpmKeyColumns((Schema)bpmSchema);
@@ -322,7 +322,7 @@ namespace Integration.BpmCrm
 			}
 			else
 			{
-				source = _1CSystem;
+				source = oneCSystem;
 				target = bpmSystem;
 				sourceSchema = oneCSchema;
 				targetSchema = bpmSchema;
@@ -397,9 +397,8 @@ namespace Integration.BpmCrm
 			object filterValue = null;
 			if (rightExpression != null)
 			{
-				if (rightExpression.Parameter.Value is JObject)
+				if (rightExpression.Parameter.Value is JObject val)
 				{
-					var val = (JObject)rightExpression.Parameter.Value;
 					rightExpression.Parameter.Value = val["value"].ToString();
 				}
 				filterValue = DataConverter.GetTypedObject(column.Type, rightExpression.Parameter.Value);
@@ -422,8 +421,8 @@ namespace Integration.BpmCrm
 		
 		private IList<IColumn> MakeOneCKeyColumns(Integration._1C.Metadata.Schema oneCSchema, IList<string> identityColumns)
 		{
-			const int approximateCtorSizeConst = 2;
-			var results = new List<IColumn>(approximateCtorSizeConst);
+			const int initialCapacity = 2;
+			var results = new List<IColumn>(initialCapacity);
 			//Добавляем поле ссылка
 			if (oneCSchema.Type == ObjectClass.ChartOfAccounts)
 			{
@@ -443,8 +442,8 @@ namespace Integration.BpmCrm
 		private IList<IRule> MakeRules(IList<Settings.Rule> syncObjectRules, ISchema sourceSchema, ISchema targetSchema,
 			IMetadata metadata)
 		{
-			const int approximateCtorSizeConst = 2;
-			var rules = new List<IRule>(approximateCtorSizeConst);
+			const int initialCapacity = 2;
+			var rules = new List<IRule>(initialCapacity);
 			var activeRules = syncObjectRules.Where(r => r.IsActive).ToList();
 			foreach (var syncRule in activeRules)
 			{
@@ -499,8 +498,8 @@ namespace Integration.BpmCrm
 		
 		private IList<IMapping> MakeMappings(IList<Settings.Mapping> syncObjectMappings, ISchema sourceSchema, ISchema targetSchema, Guid direction)
 		{
-			const int approximateCtorSizeConst = 2;
-			var mappings = new List<IMapping>(approximateCtorSizeConst);
+			const int initialCapacity = 2;
+			var mappings = new List<IMapping>(initialCapacity);
 			var activeMappings = syncObjectMappings.Where(m => m.IsActive).ToList();
 			foreach (var syncMapping in activeMappings)
 			{
@@ -588,14 +587,14 @@ namespace Integration.BpmCrm
 		#endregion
 		
 		#region Validation
-		private void ValdateSyncObject(SyncObject syncObject, bool strict = true)
+		private void ValidateSyncObject(SyncObject syncObject, bool strict = true)
 		{
-			const int approximateMaxColumnsCtorSizeConst = 15;
+			const int maxColumnMappingsCount = 15;
 			if (syncObject.Mappings.Count == 0)
 			{
 				throw new ValidationException(ValidationCheck.MappingIsEmpty, syncObject);
 			}
-			if (syncObject.Mappings.Count(m => m.Type == Constants.FieldMappingType.Column) > approximateMaxColumnsCtorSizeConst)
+			if (syncObject.Mappings.Count(m => m.Type == Constants.FieldMappingType.Column) > maxColumnMappingsCount)
 			{
 				throw new ValidationException(ValidationCheck.TooManyMappings, syncObject);
 			}
@@ -620,7 +619,7 @@ namespace Integration.BpmCrm
 			{
 				foreach (var tableObject in syncObject.TableParts)
 				{
-					ValdateSyncObject(tableObject);
+					ValidateSyncObject(tableObject);
 					if (tableObject.OneCIdentityColumns.Count == 0)
 					{
 						throw new ValidationException(ValidationCheck.IdentityColumnsInTablePartIsEmpty, tableObject);
@@ -628,7 +627,7 @@ namespace Integration.BpmCrm
 				}
 				foreach (var registerObject in syncObject.Registers)
 				{
-					ValdateSyncObject(registerObject);
+					ValidateSyncObject(registerObject);
 					if (registerObject.OneCIdentityColumns.Count < 2) //хотя бы 2 поля (1 = узел, 2, 3...)
 					{
 						throw new ValidationException(ValidationCheck.IdentityColumnsInRegisterIsEmpty, registerObject);
@@ -637,11 +636,11 @@ namespace Integration.BpmCrm
 			}
 		}
 		
-		private void ValdateSyncObjects(IList<SyncObject> syncObjects, bool strict = true)
+		private void ValidateSyncObjects(IList<SyncObject> syncObjects, bool strict = true)
 		{
 			foreach (var syncObject in syncObjects)
 			{
-				ValdateSyncObject(syncObject, strict);
+				ValidateSyncObject(syncObject, strict);
 			}
 		}
 		

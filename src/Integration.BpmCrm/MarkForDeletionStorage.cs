@@ -38,9 +38,9 @@ namespace Integration.BpmCrm
                 .From("SmrMarkForDeletionEntity") as Select;
             HintsHelper.SpecifyNoLockHints(select);
            
-            using (var dbExecuter = _userConnection.EnsureDBConnection())
+            using (var dbExecutor = _userConnection.EnsureDBConnection())
             {
-                using (var reader = select.ExecuteReader(dbExecuter))
+                using (var reader = select.ExecuteReader(dbExecutor))
                 {
                     while (reader.Read()) 
                     {        
@@ -80,9 +80,9 @@ namespace Integration.BpmCrm
                 .And("HS", "LocalSchema").IsEqual(Column.Parameter(schema)) as Select;
             HintsHelper.SpecifyNoLockHints(select);
 
-            using (var dbExecuter = _userConnection.EnsureDBConnection())
+            using (var dbExecutor = _userConnection.EnsureDBConnection())
             {
-                using (var reader = select.ExecuteReader(dbExecuter))
+                using (var reader = select.ExecuteReader(dbExecutor))
                 {
                     while (reader.Read()) 
                     {        

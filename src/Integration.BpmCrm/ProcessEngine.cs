@@ -35,12 +35,12 @@ namespace Integration.BpmCrm
                 return;
             }
             
-            var pe = (BpmProcessEngine)property.GetValue(_userConnection);
-            if (pe is null) 
+            var processEngine = (BpmProcessEngine)property.GetValue(_userConnection);
+            if (processEngine is null) 
             {
                 return;
             }
-            var processExecutor = pe.ProcessExecutor;
+            var processExecutor = processEngine.ProcessExecutor;
 
             foreach (var item in postProcesses)
             {

@@ -29,7 +29,6 @@ namespace Integration.BpmCrm
             var jobKeyName = $"Sync1C_{setting.Id}";
             var triggerName = $"{jobKeyName}Trigger";
             var group = "Sync1C_Group";
-            var triggerGroup = group;
             AppScheduler.RemoveJob(jobKeyName, group);
 
             if (!setting.ScheduleIsActive)
@@ -47,7 +46,7 @@ namespace Integration.BpmCrm
             ITrigger trigger;
             if (setting.ScheduleType == Constants.ScheduleType.Daily)
             {
-                trigger = new CronTriggerImpl(triggerName, triggerGroup, $"0 {setting.StartDailyTime.Minutes} {setting.StartDailyTime.Hours} ? * *");
+                trigger = new CronTriggerImpl(triggerName, group, $"0 {setting.StartDailyTime.Minutes} {setting.StartDailyTime.Hours} ? * *");
             }
             else
             {

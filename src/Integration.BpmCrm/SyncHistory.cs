@@ -69,21 +69,21 @@ namespace Integration.BpmCrm
             }
             
             string idColumn;
-            string smetaColumn;
+            string schemaColumn;
             string targetIdColumn;
             string remoteStorageName;
 
             if(sourceSystem.IsLocal)
             {
                 idColumn = "LocalId";
-                smetaColumn = "LocalSchema";
+                schemaColumn = "LocalSchema";
                 targetIdColumn = "RemoteId";
                 remoteStorageName = targetSystem.Name;
             } 
             else
             {
                 idColumn = "RemoteId";
-                smetaColumn = "RemoteSchema";
+                schemaColumn = "RemoteSchema";
                 targetIdColumn = "LocalId";
                 remoteStorageName = sourceSystem.Name;
             }
@@ -95,7 +95,7 @@ namespace Integration.BpmCrm
                 .And("RemoteStorageId").IsEqual(Column.Parameter(remoteStorageName)) as Select;
             if (schemaName != "")
             {
-                select = select.And(smetaColumn).IsEqual(Column.Parameter(schemaName)) as Select;
+                select = select.And(schemaColumn).IsEqual(Column.Parameter(schemaName)) as Select;
             }
             targetId = select.ExecuteScalar<string>();
             if (string.IsNullOrEmpty(targetId))

@@ -86,10 +86,10 @@ namespace Integration.BpmCrm.Metadata
 
 		private void FillSchemes()
 		{
-			var manager = _entitySchemaManager.GetItems()
+			var entitySchemas = _entitySchemaManager.GetItems()
 				.Select(i => i.SafeInstance);
 
-			foreach (var entitySchema in manager)
+			foreach (var entitySchema in entitySchemas)
 			{
 				GetSchemaByName(entitySchema.Name);
 			}

@@ -368,8 +368,7 @@ namespace Integration.BpmCrm.Settings
 							UseBySection = dataReader.GetBoolean(10),
 							IsOnlySourceRecords = dataReader.GetBoolean(11)
 						};
-						var filters = dataReader.GetString(6);
-						syncObject.SerializedFilters = filters;
+						syncObject.SerializedFilters = dataReader.GetString(6);
 						setting.SyncObjects.Add(syncObject);
 					}
 				}
@@ -429,9 +428,8 @@ namespace Integration.BpmCrm.Settings
 								IsOnlySourceRecords = dataReader.GetBoolean(12),
 								UseSignal = dataReader.GetBoolean(13)
 							};
-							var filters = dataReader.GetString(6);
-							tableObj.SerializedFilters = filters;
-							if (tableObj.ObjectClass == 7)
+							tableObj.SerializedFilters = dataReader.GetString(6);
+							if (tableObj.ObjectClass == (int)_1C.Metadata.ObjectClass.TablePart)
 							{
 								syncObject.TableParts.Add(tableObj);
 							}

@@ -125,13 +125,13 @@ namespace Integration.BpmCrm.Settings
 			}
 		}
 
-		private static List<Vertex<IntegrationConfig>> CreateGraph(IList<IntegrationConfig> integrationConfig)
+		private static List<Vertex<IntegrationConfig>> CreateGraph(IList<IntegrationConfig> integrationConfigs)
 		{
 			var graph = new List<Vertex<IntegrationConfig>>();
 
-			integrationConfig = integrationConfig.OrderByDescending(c => c.Priority).ToList();
+			integrationConfigs = integrationConfigs.OrderByDescending(c => c.Priority).ToList();
 
-			foreach (var config in integrationConfig)
+			foreach (var config in integrationConfigs)
 			{
 				graph.Add(new Vertex<IntegrationConfig> { Priority = config.Priority, Value = config });
 			}
@@ -147,9 +147,9 @@ namespace Integration.BpmCrm.Settings
 
 		public static IList<IntegrationConfig> SortConfigs(IList<IntegrationConfig> integrationConfigs)
 		{
-			var localConfigs = integrationConfigs.Where(c => !c.Source.IsLocal).ToList();
+			var remoteConfigs = integrationConfigs.Where(c => !c.Source.IsLocal).ToList();
 
-			var graph = CreateGraph(localConfigs);
+			var graph = CreateGraph(remoteConfigs);
 
 			var result = TopoSort(graph);
 
