@@ -41,7 +41,7 @@ namespace Integration.BpmOnline
 
 				logger.LogInformation("Validate settings");
 				ValidateSettings(settings);
-				ValdateSyncObjects(settings.SyncObjects.Where(o => o.IsActive).ToList());
+				ValidateSyncObjects(settings.SyncObjects.Where(o => o.IsActive).ToList());
 
 				var integrationConfigs = PrepareIntegrationConfigs(settings, logger);
 
@@ -78,7 +78,7 @@ namespace Integration.BpmOnline
 			try
 			{
 				ValidateSettings(settings);
-				ValdateSyncObjects(settings.SyncObjects.Where(o => o.IsActive && o.UseBySection && o.BpmSchema == schemaName).ToList());
+				ValidateSyncObjects(settings.SyncObjects.Where(o => o.IsActive && o.UseBySection && o.BpmSchema == schemaName).ToList());
 
 				var integrationConfigs = PrepareIntegrationEntityConfigs(settings, entityId, schemaName, logger);
 				var systemRunner = new Core.IntegrationRunner(logger, _syncHistory);
@@ -175,17 +175,17 @@ namespace Integration.BpmOnline
 		}
 
 		private IList<IntegrationConfig> MakeConfigs(IList<SyncObject> syncObjects,
-			OneCSystem _1CSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
+			OneCSystem oneCSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			var configs = new List<IntegrationConfig>(4);
 			foreach (var syncObject in syncObjects.Where(o => o.IsActive).ToList())
 			{
-				var tableConfig = MakeConfig(syncObject, _1CSystem,
+				var tableConfig = MakeConfig(syncObject, oneCSystem,
 					bpmSystem, oneCMetadata, bpmMetadata);
 				AddCommitFunction(tableConfig, syncObject);
 				configs.Add(tableConfig);
-				AddTableConfigs(configs, syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
-				AddRegisterConfigs(configs, syncObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				AddTableConfigs(configs, syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				AddRegisterConfigs(configs, syncObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 			}
 
 			return configs;
@@ -204,22 +204,22 @@ namespace Integration.BpmOnline
 		}
 
 		private void AddTableConfigs(IList<IntegrationConfig> configs, SyncObject syncObject,
-			OneCSystem _1CSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
+			OneCSystem oneCSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			foreach (var tableObject in syncObject.TableParts.Where(o => o.IsActive).ToList())
 			{
-				var tableConfig = MakeConfig(tableObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				var tableConfig = MakeConfig(tableObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 				AddTableParentLinkMapping(tableObject, tableConfig);
 				configs.Add(tableConfig);
 			}
 		}
 
 		private void AddRegisterConfigs(IList<IntegrationConfig> configs, SyncObject syncObject,
-			OneCSystem _1CSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
+			OneCSystem oneCSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			foreach (var registerObject in syncObject.Registers.Where(o => o.IsActive).ToList())
 			{
-				var registerConfig = MakeConfig(registerObject, _1CSystem, bpmSystem, oneCMetadata, bpmMetadata);
+				var registerConfig = MakeConfig(registerObject, oneCSystem, bpmSystem, oneCMetadata, bpmMetadata);
 				if (registerObject.IsCallFunction)
 				{
 					var function = ((_1C.Metadata.Schema)registerConfig.SourceSchema).Functions.FirstOrDefault((f) => f.Name == registerObject.Function);
@@ -258,7 +258,7 @@ namespace Integration.BpmOnline
 		}
 
 		private IntegrationConfig MakeConfig(SyncObject syncObject,
-			OneCSystem _1CSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
+			OneCSystem oneCSystem, BpmSystem bpmSystem, IMetadata oneCMetadata, IMetadata bpmMetadata)
 		{
 			var oneCSchema = oneCMetadata.GetSchemaByName(syncObject.OneCSchema);
 			var bpmSchema = bpmMetadata.GetSchemaByName(syncObject.BpmSchema);
@@ -275,13 +275,13 @@ namespace Integration.BpmOnline
 			if (syncObject.Direction == Constants.Direction.BpmToOneC)
 			{
 				source = bpmSystem;
-				target = _1CSystem;
+				target = oneCSystem;
 				sourceKeyColumns = MakeBpmKeyColumns((Metadata.Schema)bpmSchema);
 				targetKeyColumns = MakeOneCKeyColumns((_1C.Metadata.Schema)oneCSchema, syncObject.OneCIdentityColumns);
 			}
 			else
 			{
-				source = _1CSystem;
+				source = oneCSystem;
 				target = bpmSystem;
 				targetKeyColumns = MakeBpmKeyColumns((Metadata.Schema)bpmSchema);
 				sourceKeyColumns = MakeOneCKeyColumns((_1C.Metadata.Schema)oneCSchema, syncObject.OneCIdentityColumns);
@@ -352,9 +352,8 @@ namespace Integration.BpmOnline
 			object value = null;
 			if (rightExpression != null)
 			{
-				if (rightExpression.Parameter.Value is Newtonsoft.Json.Linq.JObject)
+				if (rightExpression.Parameter.Value is Newtonsoft.Json.Linq.JObject obj)
 				{
-					var obj = (Newtonsoft.Json.Linq.JObject)rightExpression.Parameter.Value;
 					rightExpression.Parameter.Value = obj["value"].ToString();
 				}
 				value = DataConverter.GetTypedObject(sourceColumn.Type, rightExpression.Parameter.Value);
@@ -535,7 +534,7 @@ namespace Integration.BpmOnline
 			}
 		}
 
-		private void ValdateSyncObject(SyncObject syncObject, bool strict = true)
+		private void ValidateSyncObject(SyncObject syncObject, bool strict = true)
 		{
 			if (syncObject.Mappings.Count == 0)
 			{
@@ -568,7 +567,7 @@ namespace Integration.BpmOnline
 			{
 				foreach (var tableObject in syncObject.TableParts)
 				{
-					ValdateSyncObject(tableObject);
+					ValidateSyncObject(tableObject);
 					if (tableObject.OneCIdentityColumns.Count == 0)
 					{
 						throw new ValidationException(ValidationCheck.IdentityColumnsInTablePartIsEmpty, tableObject);
@@ -576,7 +575,7 @@ namespace Integration.BpmOnline
 				}
 				foreach (var registerObject in syncObject.Registers)
 				{
-					ValdateSyncObject(registerObject);
+					ValidateSyncObject(registerObject);
 					if (registerObject.OneCIdentityColumns.Count < 2)
 					{
 						throw new ValidationException(ValidationCheck.IdentityColumnsInRegisterIsEmpty, registerObject);
@@ -585,11 +584,11 @@ namespace Integration.BpmOnline
 			}
 		}
 
-		private void ValdateSyncObjects(IList<SyncObject> syncObjects, bool strict = true)
+		private void ValidateSyncObjects(IList<SyncObject> syncObjects, bool strict = true)
 		{
 			foreach (var syncObject in syncObjects)
 			{
-				ValdateSyncObject(syncObject, strict);
+				ValidateSyncObject(syncObject, strict);
 			}
 		}
 

@@ -12,9 +12,9 @@ namespace Integration.BpmOnline
 		{
 			if (setting != null)
 			{
-				string envId = $"Sync1C_{setting.Id}";
+				string jobId = $"Sync1C_{setting.Id}";
 				string groupId = "Sync1C_Group";
-				AppScheduler.RemoveJob(envId, groupId);
+				AppScheduler.RemoveJob(jobId, groupId);
 			}
 		}
 
@@ -25,7 +25,6 @@ namespace Integration.BpmOnline
 				string jobId = $"Sync1C_{setting.Id}";
 				string triggerId = $"Sync1C_{setting.Id}Trigger";
 				string groupId = "Sync1C_Group";
-				string triggerGroupId = groupId;
 				AppScheduler.RemoveJob(jobId, groupId);
 				if (setting.ScheduleIsActive)
 				{
@@ -47,7 +46,7 @@ namespace Integration.BpmOnline
 					{
 						trigger = new CronTriggerImpl(
 							triggerId,
-							triggerGroupId, 
+							groupId, 
 							$"0 {setting.StartDailyTime.Minutes} {setting.StartDailyTime.Hours} ? * *"
 						);
 

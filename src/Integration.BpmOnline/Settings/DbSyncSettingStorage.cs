@@ -471,7 +471,7 @@ namespace Integration.BpmOnline.Settings
 								IsCallFunction = reader.GetBoolean(11),
 								IsOnlySourceRecords = reader.GetBoolean(12)
 							};
-							if (table.ObjectClass == 7)
+							if (table.ObjectClass == (int)_1C.Metadata.ObjectClass.TablePart)
 							{
 								syncObject.TableParts.Add(table);
 							}

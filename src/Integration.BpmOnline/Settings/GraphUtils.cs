@@ -51,12 +51,12 @@ namespace Integration.BpmOnline.Settings {
 			return result;
 		}
 
-		private static List<Vertex<IntegrationConfig>> CreateGraph(IList<IntegrationConfig> integrationConfig) {
+		private static List<Vertex<IntegrationConfig>> CreateGraph(IList<IntegrationConfig> integrationConfigs) {
 			var graph = new List<Vertex<IntegrationConfig>>();
-			integrationConfig = integrationConfig
+			integrationConfigs = integrationConfigs
 				.OrderByDescending(c => c.Priority)
 				.ToList();
-			foreach (var i in integrationConfig) {
+			foreach (var i in integrationConfigs) {
 				graph.Add(new Vertex<IntegrationConfig> { Priority = i.Priority, Value = i });
 			}
 
@@ -75,11 +75,11 @@ namespace Integration.BpmOnline.Settings {
 					}
 
 					var referenceSchema = col.ReferenceSchema;
-					var vertexs = graph
+					var vertices = graph
 						.Where(v => v.Value.TargetSchema == referenceSchema)
 						.Where(v => v != vertex)
 						.ToList();
-					foreach (var outgoing in vertexs) {
+					foreach (var outgoing in vertices) {
 						vertex.Output.Add(outgoing);
 					}
 				}
@@ -114,8 +114,8 @@ namespace Integration.BpmOnline.Settings {
 		#region Methods : Public
 
 		public static IList<IntegrationConfig> SortConfigs(IList<IntegrationConfig> integrationConfigs) {
-			var c1 = CreateGraph(integrationConfigs.Where(c => !c.Source.IsLocal).ToList());
-			var configs = TopoSort(c1);
+			var graph = CreateGraph(integrationConfigs.Where(c => !c.Source.IsLocal).ToList());
+			var configs = TopoSort(graph);
 			var result = new List<IntegrationConfig>();
 			foreach (var config in configs) {
 				result.Add(config.Value);
